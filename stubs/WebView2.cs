@@ -128,7 +128,7 @@ namespace Microsoft.Web.WebView2.Core {
       browser = Process.Start(new ProcessStartInfo("chromium", string.Format(
         "--app={0} --user-data-dir=\"{1}\" --class={2} --window-position={3},{4} --window-size={5},{6} " +
         "--no-sandbox --test-type --disable-gpu --disable-dev-shm-usage --no-first-run --no-default-browser-check --disable-background-networking " +
-        "--disable-component-update --disable-sync --disable-quic --disable-features=Translate",
+        "--disable-component-update --disable-sync --disable-quic --disable-features=Translate,TranslateUI --lang=zh-CN",
         address, profile, window, r.X, r.Y, r.Width, r.Height)) { UseShellExecute = false });
       browser.EnableRaisingEvents = true;
       browser.Exited += delegate {
