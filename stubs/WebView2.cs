@@ -159,6 +159,12 @@ namespace Microsoft.Web.WebView2.Core {
     /// <summary>Shows the window over the control's screen rectangle, or unmaps it while the form is hidden or minimised.</summary>
     void Follow(string extra) {
       if (browser == null || closed || !host.IsHandleCreated) return;
+      // Just after a move X still reports the old place, so the rectangle is read once the move is done.
+      host.BeginInvoke(new Action(delegate { Place(extra); }));
+    }
+
+    void Place(string extra) {
+      if (closed || !host.IsHandleCreated) return;
       Form form = host.FindForm();
       var r = host.RectangleToScreen(host.ClientRectangle);
       bool shown = form != null && form.Visible && form.WindowState != FormWindowState.Minimized && host.Visible;
