@@ -128,7 +128,7 @@ namespace Microsoft.Web.WebView2.Core {
       browser = Process.Start(new ProcessStartInfo("chromium", string.Format(
         "--app={0} --user-data-dir=\"{1}\" --class={2} --window-position={3},{4} --window-size={5},{6} " +
         "--no-sandbox --test-type --disable-gpu --disable-dev-shm-usage --no-first-run --no-default-browser-check --disable-background-networking " +
-        "--disable-component-update --disable-sync --disable-quic --disable-features=Translate,TranslateUI --lang=zh-CN",
+        "--disable-component-update --disable-sync --disable-quic --lang=zh-CN",
         address, profile, window, r.X, r.Y, r.Width, r.Height)) { UseShellExecute = false });
       browser.EnableRaisingEvents = true;
       browser.Exited += delegate {
@@ -156,13 +156,13 @@ namespace Microsoft.Web.WebView2.Core {
       } catch { return ""; }
     }
 
-    /// <summary>Shows the window over the control's screen rectangle, or unmaps it while the form is hidden or minimised.</summary>
+    /// <summary>Just after a move X still reports the old place, so the window is placed once the move is done.</summary>
     void Follow(string extra) {
       if (browser == null || closed || !host.IsHandleCreated) return;
-      // Just after a move X still reports the old place, so the rectangle is read once the move is done.
       host.BeginInvoke(new Action(delegate { Place(extra); }));
     }
 
+    /// <summary>Shows the window over the control's screen rectangle, or unmaps it while the form is hidden or minimised.</summary>
     void Place(string extra) {
       if (closed || !host.IsHandleCreated) return;
       Form form = host.FindForm();
