@@ -76,8 +76,9 @@ public class PageTests : Folder {
     Host("dockChange", "{\"op\":\"tank\",\"key\":\"k3\",\"ids\":" + owned + ",\"theme\":2,\"was\":[],\"water\":0,\"role\":\"PM\"}");
     StringAssert.StartsWith("dockReply:{\"key\":\"k1\",\"ok\":false,\"error\":\"鱼缸或职业已变化", posted[0]);
     StringAssert.StartsWith("dockReply:{\"key\":\"k2\",\"ok\":false,\"error\":\"只能放入已收集的鱼", posted[1]);
-    Assert.AreEqual("dockReply:{\"key\":\"k3\",\"ok\":true,\"error\":\"\"}", posted[2]);
-    StringAssert.StartsWith("dockSync:{\"ids\":" + owned + ",\"theme\":2,", posted[3]);
+    // The scene goes before the reply: the tank's SetScene clears its message when residents change.
+    StringAssert.StartsWith("dockSync:{\"ids\":" + owned + ",\"theme\":2,", posted[2]);
+    Assert.AreEqual("dockReply:{\"key\":\"k3\",\"ok\":true,\"error\":\"\"}", posted[3]);
     StringAssert.Contains("\"residents\":" + owned, disk.Current.Replace("\\\"", "\""));
   }
 
@@ -102,7 +103,9 @@ public class PageTests : Folder {
     Host("dockChange", "{\"op\":\"full\",\"key\":\"f\",\"body\":{\"text\":\"草稿\"}}");
     Host("flush", "");
     Assert.AreEqual("note", Eval("shown.join()"));
-    Assert.AreEqual(new[] { "dockFullNote", "dockReply:{\"key\":\"f\",\"ok\":true,\"error\":\"\"}" }, posted.Take(2).ToArray());
+    Assert.AreEqual("dockFullNote", posted[0]);
+    StringAssert.StartsWith("dockSync:", posted[1]);
+    Assert.AreEqual("dockReply:{\"key\":\"f\",\"ok\":true,\"error\":\"\"}", posted[2]);
     Assert.AreEqual("flushed:ok", posted.Last());
   }
 
