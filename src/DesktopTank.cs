@@ -110,7 +110,7 @@ internal sealed class DesktopTank:Form
         // Each line splits on '|' into code and display name, and the index is the line order; a
         // repeated code makes Dictionary.Add throw.
         using(var r=new StreamReader(Resource("shoal.txt"),Encoding.UTF8))
-        {var z=new List<string>();while(!r.EndOfStream){var p=r.ReadLine().Split('|');lookup.Add(p[0],z.Count);z.Add(p[1]);}names=z.ToArray();}
+        {var list=new List<string>();while(!r.EndOfStream){var p=r.ReadLine().Split('|');lookup.Add(p[0],list.Count);list.Add(p[1]);}names=list.ToArray();}
         // Must follow the lookup fill, because InitCatalog resolves codes through it.
         InitCatalog();
         var area=Screen.FromRectangle(main).WorkingArea;TankLayout saved=null;
@@ -120,11 +120,11 @@ internal sealed class DesktopTank:Form
         {
             // Clamps the stored preset into 0..2 so it is always a valid widths index.
             size=Math.Max(0,Math.Min(2,saved.size));
-            var saved_location=new Point(saved.x,saved.y);
-            var screen=Screen.FromPoint(saved_location).WorkingArea;
+            var savedLocation=new Point(saved.x,saved.y);
+            var screen=Screen.FromPoint(savedLocation).WorkingArea;
             // The saved screen is used only if the stored corner lies on a working area; otherwise
             // the main window's screen is kept and Clamp pulls the window onto it.
-            if(screen.Contains(saved_location))area=screen;
+            if(screen.Contains(savedLocation))area=screen;
             TopMost=saved.pin;glass=saved.glass;
         }
         else TopMost=true;
@@ -164,8 +164,8 @@ internal sealed class DesktopTank:Form
     {
         // Takes the smaller of the preset scale and the largest scale that fits the area minus 10
         // px. With scale 1, preset 1 and a 1920×1040 area: min(1, 4.38, 4.19) = 1, giving 436×246.
-        var fit=Math.Min(scale*widths[size]/436f,Math.Min((a.Width-10f)/436f,(a.Height-10f)/246f));
-        return new Size((int)(436*fit),(int)(246*fit));
+        var fit=Math.Min(scale*widths[size]/W,Math.Min((a.Width-10f)/W,(a.Height-10f)/H));
+        return new Size((int)(W*fit),(int)(H*fit));
     }
     static Point Clamp(Point p,Size s,Rectangle a)
     {
@@ -287,7 +287,7 @@ internal sealed class DesktopTank:Form
         g.Clear((glass && !Managing)?Key:Ink);
         var state=g.Save();
         // Maps scene units onto the client, so coordinates below never depend on window size.
-        g.ScaleTransform(ClientSize.Width/436f,ClientSize.Height/246f);
+        g.ScaleTransform((float)ClientSize.Width/W,(float)ClientSize.Height/H);
         // Nearest-neighbour keeps the pixel-art sprites sharp, and the half-pixel offset keeps
         // scaled cells aligned to pixel edges.
         g.InterpolationMode=InterpolationMode.NearestNeighbor;
@@ -346,7 +346,7 @@ internal sealed class DesktopTank:Form
             bool mirrored=feeding>.1?feedPointX<feedX:Math.Cos(phase)>0;
             // Blends the swim and feed positions by the feeding weight, kept 5 units inside the
             // side walls.
-            int x=(int)Math.Max(5,Math.Min(436-width-5,swimX*(1-feeding)+feedPointX*feeding-width/2.0));
+            int x=(int)Math.Max(5,Math.Min(W-width-5,swimX*(1-feeding)+feedPointX*feeding-width/2.0));
             // The feed target sinks up to 42 units over the first 3.5 s of age.
             int y=(int)(swimY*(1-feeding)+(69+Math.Sin(ring)*54+Math.Min(age*12,42))*feeding-height/2);
             y=Math.Max(8,Math.Min(198-height,y));
@@ -365,7 +365,7 @@ internal sealed class DesktopTank:Form
         bool showControls=!glass || controls || Count==0;
         if(showControls)
         {
-            Badge(g,new Rectangle(9,9,109,24),new[]{"浅海湾","月光湾","薄荷湾"}[theme]+"   "+Count+" / 8");
+            Badge(g,new Rectangle(9,9,109,24),waterNames[theme]+"   "+Count+" / 8");
             if(!string.IsNullOrEmpty(message))Badge(g,new Rectangle(199,9,228,24),message);
             if(glass)Block(g,new Rectangle(3,207,430,35),Ink);
             Btn(g,0,8,46,"管理",false);
@@ -478,10 +478,10 @@ internal sealed class DesktopTank:Form
     }
     protected override void OnFormClosed(FormClosedEventArgs e)
     {if(quick!=null && !quick.IsDisposed)quick.Dispose();SaveLayout();timer.Stop();base.OnFormClosed(e);}
-    protected override void Dispose(bool dispose)
+    protected override void Dispose(bool disposing)
     {
-        if(dispose){timer.Dispose();hints.Dispose();sheet.Dispose();foreach(var bay in bays)bay.Dispose();}
-        base.Dispose(dispose);
+        if(disposing){timer.Dispose();hints.Dispose();sheet.Dispose();foreach(var bay in bays)bay.Dispose();}
+        base.Dispose(disposing);
     }
 
     /// <summary>
