@@ -82,7 +82,7 @@ internal class Desktop : Form {
     Controls.Add(view);
     // Browser setup waits until the window is shown, so a startup failure can show its error box
     // over a visible owner.
-    this.Shown += async (_, __) => await StartAsync();
+    Shown += async (_, __) => await StartAsync();
     FormClosing += ClosingNow;
   }
 
@@ -382,7 +382,7 @@ internal class Desktop : Form {
       if (open) desktopTank.Reveal();
     } else if (shouldOpen) {
       DesktopTank tank = new DesktopTank(home, WindowState == FormWindowState.Normal ? Bounds : RestoreBounds, dpi,
-        new Action<bool>(ManageTank), new Action(delegate { Send("fromDockFeed", ""); }));
+        ManageTank, delegate { Send("fromDockFeed", ""); });
       try {
         tank.Commit = delegate(object payload) { Send("dockChange", Codec.J.Serialize(payload)); };
         tank.SetScene(scene);
