@@ -29,12 +29,12 @@ public sealed class LocalSave {
       using (var r = new StreamReader(s, Encoding.UTF8)) return r.ReadToEnd();
     }
   }
-  public string Save(string pack) {
-    try { disk.Commit(pack, false); return "ok"; } catch { return "fail"; }
+  public string Save(string data) {
+    try { disk.Commit(data, false); return "ok"; } catch { return "fail"; }
   }
-  public string ReplaceAll(string pack) {
+  public string ReplaceAll(string data) {
     // The backup runs before the commit, so a failed backup aborts the replace.
-    try { disk.BeforeChange(); disk.Commit(pack, false); return "ok"; } catch { return "fail"; }
+    try { disk.BeforeChange(); disk.Commit(data, false); return "ok"; } catch { return "fail"; }
   }
 }
 
